@@ -45,10 +45,10 @@ namespace vbe
                     switch(line[0]) 
                     {
                         case "SET":
-                            // Only the text after the first '=' is kept, so "A=b=c" stores "b";
+                            // All the text after the first '=' is kept, so "A=b=c" stores "b=c";
                             // with no '=' at all, indexing [1] throws. Every '$' in the value
                             // becomes the work directory.
-                            if(line.Length >= 2) enviormentVariables.Add(line[1].Split('=')[0], line[1].Split('=')[1].Replace("$", workdir));
+                            if(line.Length >= 2) enviormentVariables.Add(line[1].Split('=')[0], line[1].Split(new[] { '=' }, 2)[1].Replace("$", workdir));
                             break;
                         case "MOVE":
                             if(line.Length >= 3)Move(line[1].Replace("$", workdir), line[2].Replace("$", workdir));

@@ -1,0 +1,67 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using Xunit;
+
+namespace vbe.Tests
+{
+    /// <summary>
+    /// Runs vbe.exe under Mono as a user does: from a folder of its own that holds Plugins/ and
+    /// Resources/, with stubs/ first on PATH and an empty standard input. A process per run keeps
+    /// Config's static collections from leaking from one run into the next.
+    /// </summary>
+    public abstract class Runner : IDisposable
+    {
+        protected readonly string root = Path.Combine(Path.GetTempPath(), "vbe-" + Guid.NewGuid().ToString("N"));
+        protected string Work => Path.Combine(root, "work");
+
+        protected Runner()
+        {
+            Directory.CreateDirectory(Path.Combine(root, "Plugins"));
+            Directory.CreateDirectory(Path.Combine(root, "Resources"));
+            Directory.CreateDirectory(Work);
+        }
+
+        public virtual void Dispose() => Directory.Delete(root, true);
+
+        protected static string Stubs
+        {
+            get
+            {
+                string dir = AppDomain.CurrentDomain.BaseDirectory;
+                while(!Directory.Exists(Path.Combine(dir, "stubs"))) dir = Path.GetDirectoryName(dir.TrimEnd('/'));
+                return Path.Combine(dir, "stubs");
+            }
+        }
+
+        protected (int code, string output) Run(params string[] args)
+        {
+            var info = new ProcessStartInfo("mono", $"\"{typeof(Program).Assembly.Location}\" \"{string.Join("\" \"", args)}\"")
+            {
+                WorkingDirectory = root, UseShellExecute = false,
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
+            };
+            info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            info.EnvironmentVariables["PATH"] = Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
+            using(var proc = Process.Start(info))
+            {
+                proc.StandardInput.Close();
+                var error = proc.StandardError.ReadToEndAsync();
+                string output = proc.StandardOutput.ReadToEnd() + error.Result;
+                proc.WaitForExit();
+                return (proc.ExitCode, output);
+            }
+        }
+
+        /// <summary>Writes the lines to root/vbe.cfg and runs it in Work; fails on a non-zero exit.</summary>
+        protected string RunConfig(params string[] lines)
+        {
+            File.WriteAllLines(Path.Combine(root, "vbe.cfg"), lines);
+            var (code, output) = Run("--config=vbe.cfg", $"--workdir={Work}");
+            Assert.True(code == 0, output);
+            return output;
+        }
+
+        protected string Read(params string[] path) => File.ReadAllText(Path.Combine(Work, Path.Combine(path)));
+    }
+}
