@@ -178,9 +178,10 @@ namespace vbe
                 {
                     Console.WriteLine($@"{entry.FullName}");
                     string entryPath = ResolveEntryPath($@"{workdir}\Resources\", entry.FullName);
-                    // Entries whose name has a dot are treated as files and overwritten;
-                    // everything else becomes a directory.
-                    if(entry.Name.Contains(".")) entry.ExtractToFile(entryPath, true);
+                    // Entries with a name are files, made in their folder and overwritten;
+                    // an entry with an empty name (ending in '/') is a directory.
+                    Directory.CreateDirectory(Path.GetDirectoryName(entryPath));
+                    if(entry.Name != "") entry.ExtractToFile(entryPath, true);
                     else Directory.CreateDirectory(entryPath);
                 }
             }
@@ -211,7 +212,8 @@ namespace vbe
                 {
                     Console.WriteLine($@"{entry.FullName}");
                     string entryPath = ResolveEntryPath($@"{workdir}\", entry.FullName);
-                    if(entry.Name.Contains(".")) entry.ExtractToFile(entryPath, true);
+                    Directory.CreateDirectory(Path.GetDirectoryName(entryPath));
+                    if(entry.Name != "") entry.ExtractToFile(entryPath, true);
                     else Directory.CreateDirectory(entryPath);
                 }
             }

@@ -4,7 +4,7 @@ using Xunit;
 
 namespace vbe.Tests
 {
-    /// <summary>The arguments, SET with BUILD, MOVE and IMPORT.</summary>
+    /// <summary>The arguments, SET with BUILD and Shell.zip, MOVE and IMPORT.</summary>
     public class LocalJobs : Runner
     {
         [Fact]
@@ -25,9 +25,11 @@ namespace vbe.Tests
         }
 
         [Fact]
-        public void SetValuesAreWrittenByBuild()
+        public void SetValuesAreWrittenByBuildBesideShellZip()
         {
+            Zip("Shell.zip", "Shell/README", "read me");
             RunConfig("SET NAME=demo", @"SET FLAGS=-Dx=1;$\out", "BUILD");
+            Assert.Equal("read me", Read("Shell", "README"));
             Assert.Equal($"NAME|demo\nFLAGS|-Dx=1;{Work}\\out\n", Read("vbewcfg.env").Replace("\r", ""));
         }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.IO.Compression;
 using Xunit;
 
 namespace vbe.Tests
@@ -60,6 +61,14 @@ namespace vbe.Tests
             var (code, output) = Run("--config=vbe.cfg", $"--workdir={Work}");
             Assert.True(code == 0, output);
             return output;
+        }
+
+        /// <summary>Writes root/Resources/name as a zip of the given entries, each name then text.</summary>
+        protected void Zip(string name, params string[] entries)
+        {
+            using(var archive = new ZipArchive(File.Create(Path.Combine(root, "Resources", name)), ZipArchiveMode.Create))
+                for(int i = 0; i < entries.Length; i += 2)
+                    using(var writer = new StreamWriter(archive.CreateEntry(entries[i]).Open())) writer.Write(entries[i + 1]);
         }
 
         protected string Read(params string[] path) => File.ReadAllText(Path.Combine(Work, Path.Combine(path)));
