@@ -27,8 +27,7 @@ namespace vbe
         /// </summary>
         static Dictionary<string, string> enviormentVariables = new Dictionary<string, string>();
         /// <summary>
-        /// Collects download URLs over every GITHUB command and is never cleared, so a later GITHUB
-        /// command downloads and appends the earlier repositories' files again.
+        /// Collects the download URLs of one GITHUB command; cleared once its files are downloaded.
         /// </summary>
         static List<string> fileUrls = new List<string>();
 
@@ -64,12 +63,12 @@ namespace vbe
                                     using (WebClient client = new WebClient()) {
                                         Console.WriteLine($"{workdir}\\{url.Split('/')[url.Split('/').Length - 1]}");
                                         // Files land flat in the work directory by their last URL
-                                        // segment and are appended, not overwritten, so same-named
-                                        // files from different folders or a rerun get
-                                        // concatenated.
-                                        File.AppendAllText($"{workdir}\\{url.Split('/')[url.Split('/').Length - 1]}", client.DownloadString(url));
+                                        // segment and replace an older copy, so a rerun gives the
+                                        // same content.
+                                        File.WriteAllText($"{workdir}\\{url.Split('/')[url.Split('/').Length - 1]}", client.DownloadString(url));
                                     }
                                 });
+                                fileUrls.Clear();
                             }
                             break;
                         case "IMPORT":
@@ -127,7 +126,7 @@ namespace vbe
             var httpClient = new HttpClient();
             httpClient.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue("VirtualBuildEnviorment","1"));
 
-            var contentsUrl = $"https://api.github.com/repos/{repo}/contents/{dir}";
+            var contentsUrl = $"{Environment.GetEnvironmentVariable("VBE_GITHUB_API") ?? "https://api.github.com"}/repos/{repo}/contents/{dir}";
             var contentsJson = await httpClient.GetStringAsync(contentsUrl);
             var contents = (JArray)JsonConvert.DeserializeObject(contentsJson);
             var folderUrls = new List<string>();
@@ -138,9 +137,9 @@ namespace vbe
                     
                 if (fileType == "dir")
                 {
-                    // Keeps only the last segment of the entry's API URL with the query string
-                    // removed, so the next call sees just that name rather than the nested path.
-                    var directoryContentsUrl = ((string)file["url"]).Split('/')[((string)file["url"]).Split('/').Length - 1].Split('?')[0];
+                    // The entry's path inside the repository, so nested folders are asked for
+                    // by their whole path.
+                    var directoryContentsUrl = (string)file["path"];
                     Console.WriteLine($"DIR: {directoryContentsUrl}");
                     folderUrls.Add(directoryContentsUrl);
                 }

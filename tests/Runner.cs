@@ -14,6 +14,8 @@ namespace vbe.Tests
     public abstract class Runner : IDisposable
     {
         protected readonly string root = Path.Combine(Path.GetTempPath(), "vbe-" + Guid.NewGuid().ToString("N"));
+        /// <summary>When set, the VBE_GITHUB_API of the run.</summary>
+        protected string api;
         protected string Work => Path.Combine(root, "work");
 
         protected Runner()
@@ -37,12 +39,13 @@ namespace vbe.Tests
 
         protected (int code, string output) Run(params string[] args)
         {
-            var info = new ProcessStartInfo("mono", $"\"{typeof(Program).Assembly.Location}\" \"{string.Join("\" \"", args)}\"")
+            var info = new ProcessStartInfo("mono", $"\"{Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "vbe.exe")}\" \"{string.Join("\" \"", args)}\"")
             {
                 WorkingDirectory = root, UseShellExecute = false,
                 RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true
             };
             info.EnvironmentVariables["MONO_IOMAP"] = "all";
+            if(api != null) info.EnvironmentVariables["VBE_GITHUB_API"] = api;
             info.EnvironmentVariables["PATH"] = Stubs + ":" + Environment.GetEnvironmentVariable("PATH");
             using(var proc = Process.Start(info))
             {
