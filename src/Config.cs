@@ -65,7 +65,7 @@ namespace vbe
                                         // Files land flat in the work directory by their last URL
                                         // segment and replace an older copy, so a rerun gives the
                                         // same content.
-                                        File.WriteAllText($"{workdir}\\{url.Split('/')[url.Split('/').Length - 1]}", client.DownloadString(url));
+                                        File.WriteAllBytes($"{workdir}\\{url.Split('/')[url.Split('/').Length - 1]}", client.DownloadData(url));
                                     }
                                 });
                                 fileUrls.Clear();
@@ -91,8 +91,8 @@ namespace vbe
         }
 
         /// <summary>
-        /// Fetches a single file through curl's standard output. The old copy is deleted first
-        /// because the result is appended.
+        /// Fetches a single file through curl's standard output, written byte for byte in place of
+        /// the old copy.
         /// </summary>
         private static void Github_Raw(string url, string dir) {
             string file = url.Split('/')[url.Split('/').Length - 1];
@@ -112,10 +112,11 @@ namespace vbe
             proc.Start();
             // Output is read to the end before WaitForExit; waiting first can stall if curl fills
             // the redirected pipe.
-            string cmdOutput = proc.StandardOutput.ReadToEnd();
+            MemoryStream cmdOutput = new MemoryStream();
+            proc.StandardOutput.BaseStream.CopyTo(cmdOutput);
             proc.WaitForExit();
             Console.WriteLine("------------------------------------------[cUrl]------------------------------------------");
-            File.AppendAllText($"{dir}\\{file}", cmdOutput);
+            File.WriteAllBytes($"{dir}\\{file}", cmdOutput.ToArray());
         }
 
         /// <summary>

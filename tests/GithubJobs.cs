@@ -12,6 +12,8 @@ namespace vbe.Tests
     public class GithubJobs : Runner
     {
         readonly Process server;
+        /// <summary>Every byte value, so any text decoding on the way changes it.</summary>
+        static readonly byte[] Logo = Enumerable.Range(0, 256).Select(b => (byte)b).ToArray();
 
         public GithubJobs()
         {
@@ -22,6 +24,7 @@ namespace vbe.Tests
             Repo("me/one/top.txt", "top");
             Repo("me/one/src/sub/deep.txt", "deep");
             Repo("me/two/two.txt", "two");
+            File.WriteAllBytes(Path.Combine(root, "gh", "me", "two", "logo.png"), Logo);
             server = Process.Start(new ProcessStartInfo("python3", $"\"{Stubs}/github_api.py\" {port} \"{root}/gh\"") { UseShellExecute = false });
             api = $"http://127.0.0.1:{port}";
             for(int i = 0; ; i++)
@@ -55,15 +58,17 @@ namespace vbe.Tests
                 Assert.Equal("top", Read("top.txt"));
                 Assert.Equal("deep", Read("deep.txt"));
                 Assert.Equal("two", Read("two.txt"));
+                Assert.Equal(Logo, File.ReadAllBytes(Path.Combine(Work, "logo.png")));
             }
         }
 
         [Fact]
-        public void GithubRawReplacesAnOlderFile()
+        public void GithubRawReplacesAnOlderFileAndKeepsBinaryBytes()
         {
             File.WriteAllText(Path.Combine(Work, "two.txt"), "old");
-            RunConfig($"GITHUB_RAW {api}/raw/me/two/main/two.txt");
+            RunConfig($"GITHUB_RAW {api}/raw/me/two/main/two.txt", $"GITHUB_RAW {api}/raw/me/two/main/logo.png");
             Assert.Equal("two", Read("two.txt"));
+            Assert.Equal(Logo, File.ReadAllBytes(Path.Combine(Work, "logo.png")));
         }
     }
 }
