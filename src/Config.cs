@@ -130,7 +130,7 @@ namespace vbe
             var contentsUrl = $"{Environment.GetEnvironmentVariable("VBE_GITHUB_API") ?? "https://api.github.com"}/repos/{repo}/contents/{dir}";
             var contentsJson = await httpClient.GetStringAsync(contentsUrl);
             var contents = (JArray)JsonConvert.DeserializeObject(contentsJson);
-            var folderUrls = new List<string>();
+            var folderPaths = new List<string>();
 
             foreach (var file in contents)
             {
@@ -140,9 +140,9 @@ namespace vbe
                 {
                     // The entry's path inside the repository, so nested folders are asked for
                     // by their whole path.
-                    var directoryContentsUrl = (string)file["path"];
-                    Console.WriteLine($"DIR: {directoryContentsUrl}");
-                    folderUrls.Add(directoryContentsUrl);
+                    var directoryPath = (string)file["path"];
+                    Console.WriteLine($"DIR: {directoryPath}");
+                    folderPaths.Add(directoryPath);
                 }
                 else if (fileType == "file")
                 {
@@ -152,8 +152,8 @@ namespace vbe
                 }
             }
 
-            folderUrls.ForEach((url) => {
-                GithubAsync(repo, url, workdir).Wait();
+            folderPaths.ForEach((path) => {
+                GithubAsync(repo, path, workdir).Wait();
             });
         }
 
